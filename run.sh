@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # 使い方: ./run.sh test
-# 足りないもの（Debian の mono-devel, xvfb, xauth）を入れ、ビルドしてテストを Mono で実行します。
+# 足りないもの（Debian の mono-devel, xvfb, xauth）を入れてビルドし、SQL Server の代役を
+# db/schema.sql とデータファイルの新しいデータベースで起動して、テストを Mono で実行します。
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -9,6 +10,17 @@ if ! dpkg -s mono-devel xvfb xauth >/dev/null 2>&1; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel xvfb xauth >/dev/null
 fi
 dotnet build Styles4PS.slnx -v q -nologo
+
+# SQL Server の代役（App.config の 127.0.0.1,14330）
+db=$(mktemp -d)/multimarker.db
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 "$db" db/schema.sql tests/Styles4PS.Tests/data.sql &
+server=$!
+trap 'kill $server' EXIT
+for i in $(seq 150); do
+    (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null && break
+    kill -0 $server
+    sleep 0.2
+done
 
 case "${1:-}" in
     test)
