@@ -96,6 +96,13 @@ namespace Styles4PS.Tests
         }
 
         [Fact]
+        public void Excel出力は集計してExcelの起動で止まる()
+        {
+            // Mono には Excel の COM がないので、ＳＱＬのエラーではなく起動のところで止まる
+            Assert.Throws<PlatformNotSupportedException>(() => 絞り込み().Excel出力());
+        }
+
+        [Fact]
         public void 集計結果取得はエラーを様式のエラーで返し_tempフォルダがなければ空を返す()
         {
             Directory.CreateDirectory(temp);
