@@ -1168,7 +1168,7 @@ namespace Styles4PS
                     sb.Append("    AND");
                     sb.Append("        [保健指導_対象者] = 1");
                     sb.Append("    AND");
-                    sb.Append("        [保健指導_開始日] IS NOT NULL");
+                    sb.Append("        [保健指導_初回_実施日] IS NOT NULL");
                     sb.Append("    AND");
                     sb.Append("        [保健指導_支援レベル] = 3");
                     sb.Append("    AND");
@@ -1185,7 +1185,7 @@ namespace Styles4PS
                     sb.Append("    AND");
                     sb.Append("        [保健指導_対象者] = 1");
                     sb.Append("    AND");
-                    sb.Append("        [保健指導_開始日] IS NOT NULL");
+                    sb.Append("        [保健指導_初回_実施日] IS NOT NULL");
                     sb.Append("    AND");
                     sb.Append("        [保健指導_支援レベル] = 3");
                     sb.Append("    AND");
@@ -1198,11 +1198,13 @@ namespace Styles4PS
                     sb.Append("    AND");
                     sb.Append("        [保健指導_対象者] = 1");
                     sb.Append("    AND");
-                    sb.Append("        [保健指導_開始日] IS NOT NULL");
+                    sb.Append("        [保健指導_初回_実施日] IS NOT NULL");
                     sb.Append("    AND");
-                    sb.Append("        [保健指導_支援レベル] = 2");
+                    sb.Append("        [階層化_ステップ４] = 2");
                     sb.Append("    AND");
                     sb.Append("        [保健指導_実施時点コード] = 2");
+                    sb.Append("    AND");
+                    sb.Append("        [保健指導_評価_実施日] IS NOT NULL");
                     strReturnSQL = sb.ToString();
                     break;
                 case "Z": // Z：積極的支援実施者数
@@ -1211,11 +1213,13 @@ namespace Styles4PS
                     sb.Append("    AND");
                     sb.Append("        [保健指導_対象者] = 1");
                     sb.Append("    AND");
-                    sb.Append("        [保健指導_開始日] IS NOT NULL");
+                    sb.Append("        [保健指導_初回_実施日] IS NOT NULL");
                     sb.Append("    AND");
-                    sb.Append("        [保健指導_支援レベル] = 1");
+                    sb.Append("        [階層化_ステップ４] = 1");
                     sb.Append("    AND");
                     sb.Append("        [保健指導_実施時点コード] = 2");
+                    sb.Append("    AND");
+                    sb.Append("        [保健指導_評価_実施日] IS NOT NULL");
                     strReturnSQL = sb.ToString();
                     break;
             }

@@ -86,12 +86,16 @@ namespace Styles4PS.Tests
         [Fact]
         public void 一覧表生成条件取得の条件は帳票と同じ人数を選ぶ()
         {
-            string 条件 = 絞り込み().一覧表生成条件取得("様式6-10_I");
             using (SqlConnection con = mm40Database.zzzSqlConnection())
             {
                 con.Open();
-                SqlCommand cmd = new SqlCommand("SELECT COUNT(*) FROM dbo.[mm40_d001_共通_v]" + 条件, con);
-                Assert.Equal(2, (int)cmd.ExecuteScalar());
+                foreach (string 項目 in "I=2 W=1 X=1 Y=1 Z=1".Split(' '))
+                {
+                    string[] kv = 項目.Split('=');
+                    string 条件 = 絞り込み().一覧表生成条件取得("様式6-10_" + kv[0]);
+                    SqlCommand cmd = new SqlCommand("SELECT COUNT(*) FROM dbo.[mm40_d001_共通_v]" + 条件, con);
+                    Assert.Equal(項目, kv[0] + "=" + cmd.ExecuteScalar());
+                }
             }
         }
 
