@@ -90,7 +90,7 @@ namespace Styles4PS
         public static extern bool SetForegroundWindow(IntPtr hWnd);
 
 
-        private Dictionary<string, string> field説目 = null;
+        private Dictionary<string, string> field説明 = null;
         readonly string p_説明_E = "E（健診受診者数）";
         readonly string p_説明_I = "I（生活習慣病　治療中）";
         readonly string p_説明_J = "J（治療なし）";
@@ -232,22 +232,22 @@ namespace Styles4PS
 
         public stl0505N()
         {
-            field説目 = new Dictionary<string, string>();
-            field説目.Add("E", p_説明_E);
-            field説目.Add("I", p_説明_I);
-            field説目.Add("J", p_説明_J);
-            field説目.Add("K", p_説明_K);
-            field説目.Add("L", p_説明_L);
-            field説目.Add("M", p_説明_M);
-            field説目.Add("N", p_説明_N);
-            field説目.Add("O", p_説明_O);
-            field説目.Add("P", p_説明_P);
-            field説目.Add("Q", p_説明_Q);
-            field説目.Add("R", p_説明_R);
-            field説目.Add("W", p_説明_W);
-            field説目.Add("X", p_説明_X);
-            field説目.Add("Y", p_説明_Y);
-            field説目.Add("Z", p_説明_Z);
+            field説明 = new Dictionary<string, string>();
+            field説明.Add("E", p_説明_E);
+            field説明.Add("I", p_説明_I);
+            field説明.Add("J", p_説明_J);
+            field説明.Add("K", p_説明_K);
+            field説明.Add("L", p_説明_L);
+            field説明.Add("M", p_説明_M);
+            field説明.Add("N", p_説明_N);
+            field説明.Add("O", p_説明_O);
+            field説明.Add("P", p_説明_P);
+            field説明.Add("Q", p_説明_Q);
+            field説明.Add("R", p_説明_R);
+            field説明.Add("W", p_説明_W);
+            field説明.Add("X", p_説明_X);
+            field説明.Add("Y", p_説明_Y);
+            field説明.Add("Z", p_説明_Z);
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace Styles4PS
                 {
                     return strReturnHtml = "";
                 }
-                if (!copyInmage())
+                if (!copyImage())
                 {
                     return strReturnHtml = "";
                 }
@@ -1230,7 +1230,7 @@ namespace Styles4PS
         {
             string[] strDiv = linkName.Split('_');
             string key = strDiv[1].ToUpper();
-            return field説目[key];
+            return field説明[key];
         }
 
         private SqlConnection getConnection()
@@ -1619,7 +1619,7 @@ namespace Styles4PS
         /// <summary>
         /// ｇｉｆファイルを帳票出力ディレクトリにコピーする
         /// </summary>
-        private bool copyInmage()
+        private bool copyImage()
         {
             bool ret = true;
             string outputPath = 実行環境.フォルダ.出力先フォルダ + string.Format("\\{0}\\temp", get団体名());
