@@ -282,7 +282,7 @@ namespace Styles4PS
             int C = 0;  // 他の健診 を受けたものは受診券を使用できない 結果を取り寄せる
             int E = 0;  // E：健診受診者数
             int I = 0;  // I：生活習慣病　治療中
-            int J;      // D：健診未受診者数
+            int D;      // D：健診未受診者数
             int noTreatment = 0;  // J：治療なし
             int K = 0;  // K：生活習慣病のコントロール　良
             int L = 0;  // L：生活習慣病のコントロール　不良
@@ -413,10 +413,10 @@ namespace Styles4PS
                 string outE = getOutPut("E", E);
 
 
-                J = B - E;
-                if (J < 0)
+                D = B - E;
+                if (D < 0)
                 {
-                    J = 0;
+                    D = 0;
                 }
 
                 // 必要なSQLワード
@@ -761,10 +761,10 @@ namespace Styles4PS
                 string outZ = getOutPut("Z", Z);
 
 
-                J = B - E;
-                if (J < 0)
+                D = B - E;
+                if (D < 0)
                 {
-                    J = 0;
+                    D = 0;
                 }
 
                 if (B != 0)
@@ -800,7 +800,7 @@ namespace Styles4PS
                     strReturnHtml = strReturnHtml.Replace(itemRR, RR.ToString());
 
                     strReturnHtml = strReturnHtml.Replace(itemE, outE);
-                    strReturnHtml = strReturnHtml.Replace(itemD, J.ToString());
+                    strReturnHtml = strReturnHtml.Replace(itemD, D.ToString());
 
                     strReturnHtml = strReturnHtml.Replace(itemI, outI);
                     strReturnHtml = strReturnHtml.Replace(itemJ, noTreatment.ToString());
@@ -896,7 +896,7 @@ namespace Styles4PS
                                                         case 00: objCell.Value2 = A.ToString(); break;
                                                         case 01: objCell.Value2 = B.ToString(); break;
                                                         case 02: objCell.Value2 = C.ToString(); break;
-                                                        case 03: objCell.Value2 = J.ToString(); break;
+                                                        case 03: objCell.Value2 = D.ToString(); break;
                                                         case 04: objCell.Value2 = E.ToString(); break;
                                                         case 05: objCell.Value2 = dRatio.ToString(); break;
                                                         case 08: objCell.Value2 = I.ToString(); break;
