@@ -266,7 +266,7 @@ namespace Styles4PS
         /// <returns></returns>
         public void Excel出力()
         {
-            string strHtml = 集計処理実行(2);
+            集計処理実行(2);
         }
 
         /// <summary>
@@ -312,11 +312,11 @@ namespace Styles4PS
                 strReturnHtml = getTemplate();
                 if (string.IsNullOrEmpty(strReturnHtml))
                 {
-                    return strReturnHtml = "";
+                    return "";
                 }
                 if (!copyImage())
                 {
-                    return strReturnHtml = "";
+                    return "";
                 }
             }
 
