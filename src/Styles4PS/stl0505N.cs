@@ -1329,7 +1329,7 @@ namespace Styles4PS
             StringBuilder sb = new StringBuilder();
 
             // テーブル名
-            string strTable1 = "dbo.[mm40_d" + string.Format("{0:000}", System.Convert.ToInt32(p_str団体))
+            string str共通テーブル = "dbo.[mm40_d" + string.Format("{0:000}", System.Convert.ToInt32(p_str団体))
                 + "_共通_v]";
 
 
@@ -1359,7 +1359,7 @@ namespace Styles4PS
                     }
 
                     sb.Append("    AND");
-                    if (strTable1.Equals(strTable))
+                    if (str共通テーブル.Equals(strTable))
                     {
                         sb.Append("    " + strTable + ".[個人_性別] = " + n性別);
                     }
@@ -1377,7 +1377,7 @@ namespace Styles4PS
                 {
                     sb.Append("    AND");
 
-                    if (strTable1.Equals(strTable))
+                    if (str共通テーブル.Equals(strTable))
                     {
                         sb.Append("    " + strTable + ".[個人_年度末年齢] >= " + p_str年齢下限);
                     }
@@ -1394,7 +1394,7 @@ namespace Styles4PS
                 if (n年齢上限 >= 0)
                 {
                     sb.Append("    AND");
-                    if (strTable1.Equals(strTable))
+                    if (str共通テーブル.Equals(strTable))
                     {
                         sb.Append("    " + strTable + ".[個人_年度末年齢] <= " + p_str年齢上限);
                     }
